@@ -1113,6 +1113,7 @@ namespace EKU_WcfService {
                         } else {
                             row.Dny = int.Parse(sqlDataReader["Dny"].ToString());
                         }
+                        row.RozborDoba = int.Parse(sqlDataReader["RozborDoba"].ToString());
                         row.NadojDoba = int.Parse(sqlDataReader["NadojDenniDoba"].ToString());
                         result.Add(row);
                     }
