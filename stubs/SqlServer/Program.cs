@@ -170,7 +170,8 @@ class TdsSession {
         for (int i = 0; i < results.Count; i++) {
             if (results[i].Columns != null) ResultSet(results[i]);
             bool last = i == results.Count - 1 && error == null && done == 0xFD;
-            Done(done, (ushort)((last ? 0 : 0x01) | (results[i].Affected >= 0 ? 0x10 : 0)), results[i].Affected);
+            Done(done, (ushort)((last ? 0 : 0x01) | (results[i].Affected >= 0 ? 0x10 : 0)), results[i].Affected,
+                results[i].Columns != null ? (ushort)0xC1 : (ushort)0xC3);  // the client takes a SELECT's count only after its rows
         }
         if (error != null) Error(error.Number, error.Message, done);
         else if (results.Count == 0 && done == 0xFD) Done(0xFD, 0, 0);
@@ -190,10 +191,10 @@ class TdsSession {
         Done(done, 0x02, 0);
     }
 
-    void Done(byte token, ushort status, long count) {
+    void Done(byte token, ushort status, long count, ushort command = 0xC1) {
         reply.WriteByte(token);
         reply.Write(BitConverter.GetBytes(status));
-        reply.Write(BitConverter.GetBytes((ushort)0xC1));
+        reply.Write(BitConverter.GetBytes(command));
         reply.Write(BitConverter.GetBytes(Math.Max(count, 0)));
     }
 
