@@ -53,5 +53,5 @@ CREATE TABLE [KK_Kufr] (
     [EAN] NVARCHAR(20), [Obojek] NVARCHAR(20), [CisloZvirete] NVARCHAR(20)
 );
 CREATE TABLE [BednyMobil] (
-    [akce] INT, [technik] NVARCHAR(50), [misto] NVARCHAR(50), [rp] NVARCHAR(50), [bedny] NVARCHAR(4000), [datumcas] DATETIME
+    [akce] INT, [technik] NVARCHAR(50), [misto] NVARCHAR(50), [rp] NVARCHAR(50), [bedny] NVARCHAR(MAX), [datumcas] DATETIME
 );

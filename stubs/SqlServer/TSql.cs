@@ -156,6 +156,7 @@ class TSql {
     static string Translate(string sql) {
         sql = Regex.Replace(sql, @"\bWITH\s*\(\s*NOLOCK\s*\)", " ", Opt);
         sql = Regex.Replace(sql, @"\[dbo\]\.|\bdbo\.", "", Opt);
+        sql = Regex.Replace(sql, @"\(\s*MAX\s*\)", "", Opt);
         sql = Regex.Replace(sql, @"\bCAST\s*\(\s*([^()]+?)\s+AS\s+Date\s*\)", "date($1)", Opt);
         sql = Regex.Replace(sql, @"\bINT\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)(\s+NOT\s+NULL)?\s+PRIMARY\s+KEY", "INTEGER PRIMARY KEY AUTOINCREMENT", Opt);
         Match m;
