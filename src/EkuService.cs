@@ -182,7 +182,7 @@ namespace EKU_WcfService {
             List<String> result = new List<string>();
 
             string userName = autorizace_v2(technik, heslo);
-            if (string.IsNullOrEmpty(userName)) {
+            if (string.IsNullOrEmpty(userName) || !autorizaceRozboru(userName, rozborId)) {
                 logger.Warn("Neautorizovaný požadavek od:" + technik);
                 result.Add("Neautorizovaný požadavek od:" + technik);
                 return result;
@@ -203,6 +203,7 @@ namespace EKU_WcfService {
                         sqlCommand0.ExecuteNonQuery();
                     } catch (Exception ex) {
                         logger.Warn("Nebyla smazana stara data KK_HZOP_Send! rozborId:" + rozborId + ",technik:" + userName + ",ex:" + ex.ToString());
+                        sqlConnection.Close();
                         return result;
                     }
                 }
@@ -287,7 +288,7 @@ namespace EKU_WcfService {
             //Merge KK_HZOP <- KK_HZOP_Send
             //Using: 
                     //data:: result - KK_HZOP.ID
-                    //meta:: ->insert: WHEN NOT MATCHED BY TARGET THEN INSERT ...
+                    //meta:: ->insert: WHEN NOT MATCHED BY TARGET AND S.RozborID = @RozborID THEN INSERT ...
                     //meta:: ->update: WHEN MATCHED THEN UPDATE SET T.[Zeme] = S.[Zeme], T.[Zvire] = S.[Zvire], T.[Zmena] = S.[Zmena], T.[Oteleni] = S.[Oteleni], T.[Obvod] = S.[Obvod], T.[Pohlavi] = S.[Pohlavi], T.[Prubeh] = S.[Prubeh], T.[TeleZeme] = S.[TeleZeme], T.[TeleCislo] = S.[TeleCislo], T.[Obojek] = S.[Obojek], T.[Poznamka] = S.[Poznamka], T.[Chyba] = S.[Chyba] 
                     //meta:: ->delete: WHEN MATCHED AND S.Smazat = 1 THEN DELETE ...
             try {
@@ -301,7 +302,7 @@ namespace EKU_WcfService {
                                         MERGE KK_HZOP AS T 
                                         USING KK_HZOP_Send AS S 
                                         ON (T.ID = S.ID AND S.RozborID = @RozborID) 
-                                        WHEN NOT MATCHED BY TARGET
+                                        WHEN NOT MATCHED BY TARGET AND S.RozborID = @RozborID
                                             THEN INSERT( [ID], [RozborID], [Zeme], [Zvire], [Zmena], [Oteleni], [Obvod], [Pohlavi], [Prubeh], [TeleZeme], [TeleCislo], [Obojek], [Poznamka], [Chyba] )
                                             VALUES( S.[ID], S.[RozborID], S.[Zeme], S.[Zvire], S.[Zmena], S.[Oteleni], S.[Obvod], S.[Pohlavi], S.[Prubeh], S.[TeleZeme], S.[TeleCislo], S.[Obojek], S.[Poznamka], S.[Chyba] )
                                         WHEN MATCHED AND (S.Smazat IS NULL OR S.Smazat = 0)
@@ -348,7 +349,7 @@ namespace EKU_WcfService {
             List<int> result = new List<int>();        
 
             string userName = autorizace_v2(technik, heslo);
-            if (string.IsNullOrEmpty(userName)) {
+            if (string.IsNullOrEmpty(userName) || !autorizaceRozboru(userName, rozborId)) {
                 logger.Warn("Neautorizovaný požadavek od:" + technik);
                 return null;
             }
@@ -433,7 +434,7 @@ namespace EKU_WcfService {
             List<int> result = new List<int>();        
 
             string userName = autorizace_v2(technik, heslo);
-            if (string.IsNullOrEmpty(userName)) {
+            if (string.IsNullOrEmpty(userName) || !autorizaceRozboru(userName, rozborId)) {
                 logger.Warn("Neautorizovaný požadavek od:" + userName + ",rozbor:" + rozborId);
                 result.Add(-1);
                 return result;                
@@ -456,11 +457,13 @@ namespace EKU_WcfService {
                     } catch (Exception ex) {
                         logger.Warn("Nebyla smazana stara data KK_RozborLine_Send! rozborId:" + rozborId + ",technik:" + userName + ",ex:" + ex.ToString());
                         result.Add(-1);
+                        sqlConnection.Close();
                         return result;
                     }
                 } else {
                     logger.Warn("Nebyla odeslana zadna data -> data.Count() = 0! rozborId:" + rozborId + ",technik:" + userName);
                     result.Add(-1);
+                    sqlConnection.Close();
                     return result;                    
                 }
 
@@ -566,7 +569,7 @@ namespace EKU_WcfService {
                         MERGE KK_RozborLine AS T 
                         USING KK_RozborLine_Send AS S 
                         ON  (T.[RozborID] = S.RozborID AND T.[Cislo] = S.[Cislo] AND S.RozborID = @RozborID) 
-                        WHEN NOT MATCHED BY TARGET
+                        WHEN NOT MATCHED BY TARGET AND S.RozborID = @RozborID
                             THEN INSERT([RozborID] ,[Zmena] ,[Dny] ,[Zeme] ,[Cislo] ,[Mleko0] ,[Mleko1] ,[Mleko2] ,[Mleko] ,[VzorekCislo] ,[VzorekEAN] ,[KodZmeny] ,[Status] ,[TypVzorku] ,[Obojek] ,[Mocovina] ,[SB] ,ZakladniRozbor ,Poznamka)  
                             VALUES (S.RozborID ,S.Zmena ,S.Dny ,S.Zeme ,S.Cislo ,S.Mleko0 ,S.Mleko1 ,S.Mleko2 ,S.Mleko ,S.VzorekCislo ,S.VzorekEAN ,S.KodZmeny ,S.Status ,S.TypVzorku ,S.Obojek ,S.Mocovina ,S.SB ,S.ZakladniRozbor ,S.Poznamka)
                         WHEN MATCHED 
@@ -1245,6 +1248,27 @@ namespace EKU_WcfService {
                 sqlConnection.Close();
             }
             return result;
+        }
+
+        //rozbor patří technikovi
+        private bool autorizaceRozboru(String technikKod, int rozborId) {
+            SqlConnection sqlConnection = new SqlConnection(connectionString);
+            sqlConnection.Open();
+
+            SqlCommand sqlCommand = new SqlCommand("SELECT TOP 1 ID FROM [KK_Rozbory] WHERE [ID] = @RozborID AND [TechnikKod] = @TechnikKod", sqlConnection);
+            sqlCommand.Parameters.AddWithValue("@RozborID", rozborId);
+            sqlCommand.Parameters.AddWithValue("@TechnikKod", technikKod);
+
+            try {
+                return sqlCommand.ExecuteScalar() != null;
+            }
+            catch (Exception ex) {
+                logger.Error("AutorizaceRozboru", ex);
+                return false;
+            }
+            finally {
+                sqlConnection.Close();
+            }
         }
     }
 }

@@ -98,6 +98,7 @@ class SendJobs(unittest.TestCase):
         self.assertEqual(post("/SendRP?%s&rozborID=7" % SEND, lines), [11, 12])
         lines[0]["Mleko"] = 22
         self.assertEqual(post("/SendRP?%s&rozborID=7" % SEND, lines), [11, 12])
+        self.assertEqual(post("/SendRP?%s&rozborID=5" % SEND, [{"idPDA": 21, "RozborID": 5, "Cislo": "100001"}]), [21])
         self.assertEqual(query("SELECT Cislo, Mleko FROM KK_RozborLine WHERE RozborID = 7 ORDER BY Cislo"), [("300001", 22), ("300009", 18)])
         self.assertEqual(post("/SendRP?%s&rozborID=7" % SEND, []), [-1])
 
@@ -107,6 +108,8 @@ class SendJobs(unittest.TestCase):
         self.assertEqual(sorted(post("/SendHzop?%s&rozborID=6" % SEND, rows)), [known, new])
         self.assertEqual(query("SELECT Zmena FROM KK_HZOP WHERE ID = ?", known), [("X",)])
         self.assertEqual(post("/SendHzop?%s&rozborID=6" % SEND, [{"ID": known, "RozborID": 6, "Smazat": 1}]), [known])
+        other = "6f1c1a52-0c1e-4c5e-9f0e-3d2b1a000002"
+        self.assertEqual(post("/SendHzop?%s&rozborID=7" % SEND, [{"ID": other, "RozborID": 7, "Zvire": "300001", "Smazat": 0}]), [other])
         self.assertEqual(query("SELECT ID FROM KK_HZOP WHERE RozborID = 6"), [(new,)])
 
 
@@ -120,6 +123,12 @@ class Refused(unittest.TestCase):
         self.assertEqual(post("/SendRP?%s&rozborID=7" % bad, [{"idPDA": 1, "RozborID": 7, "Cislo": "9"}]), [-1])
         self.assertEqual(post("/SendHzop?%s&rozborID=7" % bad, []), ["Neautorizovaný požadavek od:1001"])
         self.assertEqual(query("SELECT COUNT(*) FROM BednyMobil WHERE misto = 'X'"), [(0,)])
+
+    def test_rozbor_of_another_technik_is_refused(self):
+        self.assertIsNone(post("/SendKufr?%s&rozborID=8" % SEND, [{"Id": 1, "KufrCislo": 9}]))
+        self.assertEqual(post("/SendRP?%s&rozborID=8" % SEND, [{"idPDA": 1, "RozborID": 8, "Cislo": "800001"}]), [-1])
+        self.assertEqual(post("/SendHzop?%s&rozborID=8" % SEND, []), ["Neautorizovaný požadavek od:1001"])
+        self.assertEqual(query("SELECT COUNT(*) FROM KK_Kufr WHERE RozborId = 8"), [(0,)])
 
 
 if __name__ == "__main__":

@@ -92,7 +92,7 @@ class TSql {
 
     /// <summary>
     /// MERGE target AS t USING source AS s ON cond WHEN ... OUTPUT items INTO table, with SQL Server's meaning:
-    /// every source row without a matching target row takes the NOT MATCHED BY TARGET clause; every matched pair
+    /// every source row without a matching target row takes the NOT MATCHED BY TARGET clause where its condition holds; every matched pair
     /// the first WHEN MATCHED clause whose condition holds; one OUTPUT row per action.
     /// </summary>
     Result Merge(string sql, List<(string Name, object? Value)> parameters) {
@@ -100,17 +100,17 @@ class TSql {
         if (!m.Success) throw new SqlError(102, "MERGE form not supported by the stand-in: " + sql);
         string target = m.Groups["target"].Value, t = m.Groups["t"].Value, source = m.Groups["source"].Value, s = m.Groups["s"].Value;
         string on = m.Groups["on"].Value;
-        string? insert = null;
+        string? insert = null, insertCondition = "1";
         var matched = new List<(string Condition, string Action)>();
         foreach (var clause in Regex.Split(m.Groups["clauses"].Value, @"\bWHEN\s+", Opt).Where(c => c.Trim().Length > 0)) {
             var c = Regex.Match(clause.Trim(), @"^(?<not>NOT\s+MATCHED(\s+BY\s+TARGET)?|MATCHED)(\s+AND\s+(?<cond>.*?))?\s+THEN\s+(?<action>.*)$", Opt);
-            if (c.Groups["not"].Value.StartsWith("NOT", StringComparison.OrdinalIgnoreCase)) insert = c.Groups["action"].Value;
+            if (c.Groups["not"].Value.StartsWith("NOT", StringComparison.OrdinalIgnoreCase)) (insert, insertCondition) = (c.Groups["action"].Value, c.Groups["cond"].Success ? c.Groups["cond"].Value : "1");
             else matched.Add((c.Groups["cond"].Success ? c.Groups["cond"].Value : "1", c.Groups["action"].Value));
         }
 
         // all pairs and conditions are taken before anything changes
         var pairs = Execute($"SELECT {s}.rowid, {t}.rowid" + string.Concat(matched.Select(c => $", CASE WHEN {c.Condition} THEN 1 ELSE 0 END")) + $" FROM {source} AS {s} JOIN {target} AS {t} ON {on}", parameters).Rows;
-        var unmatched = Execute($"SELECT {s}.rowid FROM {source} AS {s} WHERE NOT EXISTS (SELECT 1 FROM {target} AS {t} WHERE {on})", parameters).Rows;
+        var unmatched = Execute($"SELECT {s}.rowid FROM {source} AS {s} WHERE NOT EXISTS (SELECT 1 FROM {target} AS {t} WHERE {on}) AND ({insertCondition})", parameters).Rows;
         var actions = new List<(string Action, long SourceRow, long TargetRow)>();
         foreach (var pair in pairs) {
             int first = Enumerable.Range(0, matched.Count).FirstOrDefault(i => (long)pair[2 + i]! == 1, -1);
