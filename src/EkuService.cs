@@ -105,8 +105,7 @@ namespace EKU_WcfService {
                 sqlCommand1.Parameters.AddWithValue("@misto", data.misto);
                 sqlCommand1.Parameters.AddWithValue("@rp", DBNull.Value);
                 sqlCommand1.Parameters.AddWithValue("@datumcas", DateTime.Now);
-                string join = string.Join(",", data.bedny);
-                sqlCommand1.Parameters.AddWithValue("@bedny", join);
+                sqlCommand1.Parameters.AddWithValue("@bedny", string.Join(",", data.bedny));
 
                 if (sqlCommand1.ExecuteNonQuery() == 1) {
                     return true;
@@ -159,8 +158,7 @@ namespace EKU_WcfService {
                 sqlCommand1.Parameters.AddWithValue("@misto", data.misto);
                 sqlCommand1.Parameters.AddWithValue("@rp", data.rp);
                 sqlCommand1.Parameters.AddWithValue("@datumcas", DateTime.Now);
-                String join = String.Join(",", data.bedny);
-                sqlCommand1.Parameters.AddWithValue("@bedny", join);
+                sqlCommand1.Parameters.AddWithValue("@bedny", String.Join(",", data.bedny));
 
                 if (sqlCommand1.ExecuteNonQuery() == 1) {
                     return true;
@@ -1203,11 +1201,11 @@ namespace EKU_WcfService {
             SqlCommand sqlCommand = new SqlCommand(@"SELECT TOP 1 [Heslo] FROM [KK_Technik] WHERE UserName = @SEARCHPAR", sqlConnection);
             sqlCommand.Parameters.AddWithValue("@SEARCHPAR", cislo);
 
-            string h = "";
+            string ulozeneHeslo = "";
             try {
-                object g = sqlCommand.ExecuteScalar();
-                if (g != null) {
-                    h = g.ToString();
+                object obj = sqlCommand.ExecuteScalar();
+                if (obj != null) {
+                    ulozeneHeslo = obj.ToString();
                 } else {
                     return false;
                 }
@@ -1221,7 +1219,7 @@ namespace EKU_WcfService {
                 sqlConnection.Close();
             }
 
-            return h.Equals(heslo);
+            return ulozeneHeslo.Equals(heslo);
         }
 
         //pouze - FAST...
